@@ -23,8 +23,8 @@ namespace Serialization
 
         public void CreateDirectory(string directoryPath)
         {
-            var directory = Path.GetDirectoryName(directoryPath);
-            // An empty or null result means there is no parent part, so nothing is created.
+            var directory = directoryPath;
+            // An empty or null path names no folder, so nothing is created.
             if (Directory.Exists(directory) || string.IsNullOrEmpty(directory))
             {
                 return;

@@ -63,8 +63,8 @@ namespace Serialization
         
         #region events logic
         /// <summary>
-        /// Handlers are added on every enable but never removed in OnDisable, so each re-enable
-        /// adds another copy.
+        /// Handlers are added on every enable and removed in OnDisable, so each is added once
+        /// however often the panel is shown.
         /// </summary>
         private void OnEnable()
         {
@@ -80,6 +80,27 @@ namespace Serialization
         private void OnDisable()
         {
             ViewMono.StateChanged -= ViewStateChanged;
+
+            ShowTutorialsToggle.OnUIChanged -= OnShowTutorialsToggleChanged;
+            _settingsManager.OnShowTutorialsChanged -= OnShowTutorialsChanged;
+            MasterSlider.OnUIChanged -= OnMasterSliderChanged;
+            _settingsManager.OnMasterVolumeChanged -= OnMasterVolumeChanged;
+            BGMSlider.OnUIChanged -= OnBGMSliderChanged;
+            _settingsManager.OnBGMVolumeChanged -= OnBGMVolumeChanged;
+            SFXSlider.OnUIChanged -= OnSFXSliderChanged;
+            _settingsManager.OnSFXVolumeChanged -= OnSFXVolumeChanged;
+            VoiceSlider.OnUIChanged -= OnVoiceSliderChanged;
+            _settingsManager.OnVoiceVolumeChanged -= OnVoiceVolumeChanged;
+            FullScreenModeDropdown.OnUIChanged -= OnFullScreenModeDropdownChanged;
+            _settingsManager.OnFullScreenModeChanged -= OnFullScreenModeChanged;
+            LockCursorToggle.OnUIChanged -= OnLockCursorToggleChanged;
+            _settingsManager.OnLockCursorChanged -= OnLockCursorChanged;
+            ResolutionsDropdown.OnUIChanged -= OnResolutionDropdownChanged;
+            _settingsManager.OnResolutionChanged -= OnResolutionChanged;
+            VSyncToggle.OnUIChanged -= OnVSyncToggleChanged;
+            _settingsManager.OnVSyncChanged -= OnVSyncChanged;
+            FramerateDropdown.OnUIChanged -= OnFramerateDropdownChanged;
+            _settingsManager.OnFramerateChanged -= OnFramerateChanged;
         }
 
         private void ViewStateChanged(ViewState? arg1, ViewState arg2)

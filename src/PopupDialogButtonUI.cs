@@ -20,8 +20,8 @@ namespace Serialization
             titleTMP.SetText(data.title);
             SetSubText(data.desc);
             // Replaces any earlier handler, so a reused button only runs the action of the latest
-            // data.
-            OnPressed = data.action;
+            // data. The data is stored as the dialog's result before its action runs.
+            OnPressed = (Action)(() => parent.result = data) + data.action;
         }
 
         public void SetSubText(string text)

@@ -91,7 +91,7 @@ namespace Serialization
             Show();
 
 
-            await UniTask.WaitUntil(() => result != null || (_viewMono.CurrentState == ViewState.Destroyed || _viewMono.CurrentState == ViewState.BeingDestroyed) || lcts.IsNullOrCanceled());
+            await UniTask.WaitUntil(() => result != null || (_viewMono.CurrentState == ViewState.Destroyed || _viewMono.CurrentState == ViewState.BeingDestroyed) || _cts.IsNullOrCanceled());
 
             return result == null ? new ErrorResult("Cancel") : new OKResult<PopupDialogButtonUIData>(result);
         }
@@ -179,9 +179,9 @@ namespace Serialization
             // after the last delay.
             while (TimerCorTimeLeftSec > 0)
             {
-                // Stops ticking once the component or view is gone, so no text is written to
-                // destroyed objects.
-                if (this.IsNull() || _viewMono.CurrentState == ViewState.Destroyed)
+                // Stops ticking once the component is gone or the view is closed or gone, so no
+                // text is written to destroyed objects and a closed dialog keeps its choice.
+                if (this.IsNull() || _viewMono.CurrentState != ViewState.Appearing)
                     break;
                 TimerCorTimeLeftSec--;
                 if (currentButtonDefault != null)
@@ -193,7 +193,7 @@ namespace Serialization
                 await UniTask.Delay(1000);
             }
 
-            if (_viewMono.CurrentState == ViewState.Destroyed || _viewMono.CurrentState == ViewState.BeingDestroyed)
+            if (_viewMono.CurrentState != ViewState.Appearing)
                 return;
             // Running out of time acts as if the default button were pressed.
             CloseWithDefault();

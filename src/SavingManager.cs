@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using Architecture;
 using Architecture.Result;
+using Result = Architecture.Result;
 using Cysharp.Threading.Tasks;
 using JetBrains.Annotations;
 using Newtonsoft.Json.Linq;
@@ -104,8 +105,8 @@ namespace Serialization
 
 
         /// <summary>
-        /// Nothing in the shown code assigns a live source here, so IsInCooldown stays false
-        /// whenever this field is null.
+        /// StartCooldownAsync holds a live source here for the cooldown's length. IsInCooldown is
+        /// false whenever this field is null.
         /// </summary>
         private CancellationTokenSource _ctsSaveCooldown;
 
@@ -400,6 +401,7 @@ namespace Serialization
 
         private async UniTaskVoid StartCooldownAsync()
         {
+            _ctsSaveCooldown = _ctsSaveCooldown.RefreshEx();
             if (_saveCooldownSec > 0)
             {
                 await UniTask.Delay(TimeSpan.FromSeconds(_saveCooldownSec), true);

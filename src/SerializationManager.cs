@@ -52,7 +52,7 @@ namespace Serialization
         {
             // Loads by the file's own name and folder, bypassing any plan's directory, so files
             // outside plan folders can be read.
-            return fileSerializationStrategy.LoadJObjectFromFile(fileInfo.Name, fileInfo.DirectoryName);
+            return fileSerializationStrategy.LoadJObjectFromFile(Path.GetFileNameWithoutExtension(fileInfo.Name), fileInfo.DirectoryName);
         }
         
         

@@ -130,15 +130,15 @@ namespace Serialization
             switch (value) 
             {
                 case 0:
-                    return FullScreenMode.ExclusiveFullScreen;
+                    return UnityEngine.FullScreenMode.ExclusiveFullScreen;
                 
                 case 1:
-                    return FullScreenMode.FullScreenWindow;
+                    return UnityEngine.FullScreenMode.FullScreenWindow;
                 
                 case 2: 
-                    return FullScreenMode.Windowed;
+                    return UnityEngine.FullScreenMode.Windowed;
                 default: 
-                    return FullScreenMode.ExclusiveFullScreen;
+                    return UnityEngine.FullScreenMode.ExclusiveFullScreen;
             }
         }
 
