@@ -23,6 +23,8 @@ namespace Cysharp.Threading.Tasks
             _task = task;
         }
 
+        public static UniTask CompletedTask => default;
+
         public TaskAwaiter GetAwaiter() => (_task ?? Task.CompletedTask).GetAwaiter();
 
         /// <summary>

@@ -56,6 +56,11 @@ namespace Tests
             Assert.False((await savingManager.SaveAsync(Slot("slot1"))).Failure);
             Assert.IsType<CooldownErrorResult>(await savingManager.SaveAsync(Slot("slot2")));
             Assert.False((await savingManager.SaveAsync(Slot("slot2", "SCRIPTED"))).Failure);
+
+            Error failed = null;
+            savingManager.SavingFailed += e => failed = e;
+            Assert.IsType<FileOperationErrorResult>(await savingManager.SaveAsync(Slot("missing/slot3", "SCRIPTED")));
+            Assert.NotNull(failed);
         }
 
         [Fact]

@@ -8,6 +8,7 @@ using Serialization;
 using UnityEngine;
 using Xunit;
 using static Tests.Worlds;
+using Object = UnityEngine.Object;
 
 namespace Tests
 {
@@ -121,6 +122,10 @@ namespace Tests
             Assert.Equal(new[] { "First", "Close" }, ButtonTitles(world));
             Assert.Equal("0", Text(Button(world, 1).transform, "SubText").text);
             Assert.Equal("Close", Assert.IsType<OKResult<PopupDialogButtonUIData>>(await Within(timed)).Data.title);
+
+            var abandoned = world.Popup.SetupAndShowAsync("Title", "Description", new[] { second }, second, 0);
+            Object.Destroy(world.Popup.gameObject);
+            Assert.Equal("Cancel", Assert.IsType<ErrorResult>(await Within(abandoned)).Errors[0].Message);
         }
 
         [Fact]

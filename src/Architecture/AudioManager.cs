@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
@@ -14,13 +13,12 @@ namespace Architecture
         [SerializeField] private List<AudioClip> _sfxClips;
 
         /// <summary>
-        /// Plays the clip once; completes when the clip has played to its end.
+        /// Plays the clip once, over any sound the source is playing.
         /// </summary>
-        public async UniTask PlaySFXAsync(string clipName)
+        public UniTask PlaySFXAsync(string clipName)
         {
-            var clip = _sfxClips.Find(e => e.name == clipName);
-            _sfxSource.PlayOneShot(clip);
-            await UniTask.Delay(TimeSpan.FromSeconds(clip.length), true);
+            _sfxSource.PlayOneShot(_sfxClips.Find(e => e.name == clipName));
+            return UniTask.CompletedTask;
         }
     }
 }

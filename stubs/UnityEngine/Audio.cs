@@ -7,13 +7,11 @@ namespace UnityEngine
 {
     public class AudioClip : Object
     {
-        public float length { get; private set; }
-
         /// <summary>
-        /// A clip of silence, lengthSamples long at the given frequency.
+        /// A clip of silence; this stand-in keeps no samples.
         /// </summary>
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, length = (float)lengthSamples / frequency };
+            new AudioClip { name = name };
     }
 
     public class AudioSource : MonoBehaviour
