@@ -55,6 +55,7 @@ namespace Serialization
             // below.
             var lcts = _cts = _cts.RefreshAndLinkWithEx(new[] { token });
             result = null;
+            finishedDialogActionCallback = null;
 
             buttonPanel.transform.DestroyChildren();
 
@@ -102,14 +103,14 @@ namespace Serialization
             {
                 PopupDialogButtonUI button = Instantiate(buttonPrefab, buttonPanel.transform, false).GetComponent<PopupDialogButtonUI>();
                 button.Inject(this);
-                // Appends to the caller's action, so the passed data object gains a close step
-                // each time it is shown; reusing one across calls stacks them.
-                kvp.action += () =>
+                button.Set(kvp);
+                // Appends a close step to the button's press, so the caller's data object is left
+                // as it was and can be shown again.
+                button.OnPressed += () =>
                 {
                     finishedDialogActionCallback?.Invoke();
                     Close();
                 };
-                button.Set(kvp);
                 if (setAsDefault == kvp)
                     currentButtonDefault = button;
 
@@ -162,6 +163,7 @@ namespace Serialization
         public void Close()
         {
             // Dropping the source makes the yes/cancel wait see it as null and finish.
+            _cts?.Dispose();
             _cts = null;
             if (_viewMono.CurrentState == ViewState.Destroyed || _viewMono.CurrentState == ViewState.BeingDestroyed)
                 return;
@@ -174,14 +176,18 @@ namespace Serialization
             // button is pressed.
             if (timeSec <= 0)
                 return;
+            // Each dialog shown sets up a new buttons list, so a countdown whose list was replaced
+            // belongs to a dialog before and stops.
+            var dialogButtons = buttons;
             TimerCorTimeLeftSec = timeSec;
             // One tick per second: with 10, the sub-text shows 9, 8 ... 0, then the default fires
             // after the last delay.
             while (TimerCorTimeLeftSec > 0)
             {
-                // Stops ticking once the component is gone or the view is closed or gone, so no
-                // text is written to destroyed objects and a closed dialog keeps its choice.
-                if (this.IsNull() || _viewMono.CurrentState != ViewState.Appearing)
+                // Stops ticking once the component is gone, the view is closed or gone, or another
+                // dialog is shown, so no text is written to destroyed objects, a closed dialog
+                // keeps its choice and the next dialog keeps its own time.
+                if (this.IsNull() || _viewMono.CurrentState != ViewState.Appearing || buttons != dialogButtons)
                     break;
                 TimerCorTimeLeftSec--;
                 if (currentButtonDefault != null)
@@ -193,7 +199,7 @@ namespace Serialization
                 await UniTask.Delay(1000);
             }
 
-            if (_viewMono.CurrentState != ViewState.Appearing)
+            if (_viewMono.CurrentState != ViewState.Appearing || buttons != dialogButtons)
                 return;
             // Running out of time acts as if the default button were pressed.
             CloseWithDefault();
@@ -203,10 +209,11 @@ namespace Serialization
         {
             if (_viewMono.CurrentState == ViewState.Destroyed || _viewMono.CurrentState == ViewState.BeingDestroyed)
                 return;
-            // Close and the finish callback run before the press, and the press closes again
-            // through its appended step.
+            // Close runs before the press, and the press closes again and runs the finish callback
+            // through its appended step; with no default button the callback runs here.
             Close();
-            finishedDialogActionCallback?.Invoke();
+            if (currentButtonDefault == null)
+                finishedDialogActionCallback?.Invoke();
             if (currentButtonDefault != null)
                 currentButtonDefault?.Press();
         }

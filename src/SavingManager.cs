@@ -210,6 +210,8 @@ namespace Serialization
             var captureGameStateResult = await CaptureGameStateFromObjectsAsync(_lastGameStateRestoredSave.state, collectorTag);
             if (captureGameStateResult.Failure)
             {
+                _ctsSave?.Dispose();
+                _ctsSave = null;
                 return captureGameStateResult;
             }
 
@@ -219,13 +221,15 @@ namespace Serialization
             var saveStateResult = SaveStateToFile(capturedState, strategy!.serializationStrategy, args.slotName);
             if (saveStateResult.Failure)
             {
+                _ctsSave?.Dispose();
+                _ctsSave = null;
                 return new FileOperationErrorResult("File saving to fail");
             }
 
             // The preview texture is decoded from the captured state itself. The screenshot is not
             // read back from disk.
             var saveSlot = await CreateSaveSlotData(capturedState, ((OKResult<FileInfo>)saveStateResult).Data, args.SaveType);
-            _ctsSave.Dispose();
+            _ctsSave?.Dispose();
             _ctsSave = null;
             // The cache is marked stale so that the next slot query reloads the files and includes
             // this save.
@@ -263,9 +267,10 @@ namespace Serialization
         /// </summary>
         private async UniTask<Result.Result> DelaySaveAsync(CancellationToken token)
         {
-            // Each call replaces the shared source. The local copy lets this call detect
-            // afterwards that a newer delay has taken over.
-            var thisFnToken = _ctsSaveDelay = _ctsSaveDelay.RefreshEx();
+            // Each call replaces the shared source, linked with the caller's token so that cancelling
+            // it ends the delay's blocking. The local copy lets this call detect afterwards that a
+            // newer delay has taken over.
+            var thisFnToken = _ctsSaveDelay = _ctsSaveDelay.RefreshAndLinkWithEx(new[] { token });
             /*Async part*/
             await UniTask.Delay(TimeSpan.FromSeconds(_saveDelaySec), true, cancellationToken: token);
             // Cancelling the caller's token makes UniTask.Delay throw instead of returning, so in
@@ -533,10 +538,7 @@ namespace Serialization
                                                         (lastFileInfoSave.Name), lastFileInfoSave,
                     saveTypeFromFileInfoSave.Value.ToString());
                 _lastGameStateRestoredSave = slot;
-                // This branch returns OK even when the restore fails, unlike the cached branch
-                // above.
-                await RestoreGameStateFromSaveSlotAsync(slot);
-                return new OKResult();
+                return await RestoreGameStateFromSaveSlotAsync(slot);
             }
         }
 
@@ -556,9 +558,7 @@ namespace Serialization
                     "TryRestoreStateVer0 which was last failed", new[] { operationFailedError }));
             }
 
-            // The entities are restored from the original slot's state, not from the converted
-            // slot.
-            var restoreResult = RestoreGameStateFromToken(slot.state);
+            var restoreResult = RestoreGameStateFromToken(convertedSaveSlotRuntime.state);
             if (restoreResult.Failure)
             {
                 return restoreResult;
@@ -655,16 +655,16 @@ namespace Serialization
         }
 
         /// <summary>
-        ///     Try to capture state from serializable objects. Return null if some xception encountered.
+        ///     Try to capture state from serializable objects. Return an error if some exception encountered.
         /// </summary>
         [CanBeNull]
         private async UniTask<Result.Result> CaptureGameStateFromObjectsAsync(JObject updateState,
             string tagCollector)
         {
-            // The captured state is written into the previous state, so keys from it that are not
-            // overwritten are kept in the new save.
+            // The captured state is written into a copy of the previous state, so keys from it that
+            // are not overwritten are kept in the new save, and the previous slot keeps its state.
             IDictionary<string, JToken> stateDict = updateState != null && updateState.HasValues
-                ? updateState
+                ? (JObject)updateState.DeepClone()
                 : new JObject();
 
             //this will be updated as long as manager serializes save slots. 
@@ -690,9 +690,7 @@ namespace Serialization
             catch (Exception e)
             {
                 Debug.LogError("Capturing go states failed in Saving Manger " + e);
-                // A null return on failure makes the caller's Failure check throw, instead of
-                // reporting an error result.
-                return null;
+                return new ErrorResult("state capture fail");
             }
 
             // The values are copied into a fresh JObject. Since the source dictionary already
@@ -744,9 +742,15 @@ namespace Serialization
             }
 
             _refreshingCache = true;
-            var loadedSlots = await LoadSlotFilesAndCreteSlots();
-            _allCacheSaveFileSlots = loadedSlots;
-            _refreshingCache = false;
+            try
+            {
+                var loadedSlots = await LoadSlotFilesAndCreteSlots();
+                _allCacheSaveFileSlots = loadedSlots;
+            }
+            finally
+            {
+                _refreshingCache = false;
+            }
             _cacheUpToDate = true;
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Architecture.Result;
 using Example;
@@ -55,21 +56,46 @@ namespace Tests
 
             Assert.False((await savingManager.SaveAsync(Slot("slot1"))).Failure);
             Assert.IsType<CooldownErrorResult>(await savingManager.SaveAsync(Slot("slot2")));
-            Assert.False((await savingManager.SaveAsync(Slot("slot2", "SCRIPTED"))).Failure);
+            // Scripted saves pass, even two at once.
+            var scripted = new[] { Within(savingManager.SaveAsync(Slot("slot2", "SCRIPTED"))), Within(savingManager.SaveAsync(Slot("slot3", "SCRIPTED"))) };
+            Assert.All(await Task.WhenAll(scripted), e => Assert.False(e.Failure));
+        }
+
+        [Fact]
+        public async Task FailedOrCanceledSavesDoNotBlockTheNextSave()
+        {
+            var world = Load();
+            var savingManager = world.Container.Resolve<SavingManager>();
+            // An entity without its identifier fails the capture.
+            var nameless = world.AddEntity(null, "game");
+            Assert.IsType<ErrorResult>(await savingManager.SaveAsync(Slot("slot1")));
+            Object.Destroy(nameless.gameObject);
 
             Error failed = null;
             savingManager.SavingFailed += e => failed = e;
-            Assert.IsType<FileOperationErrorResult>(await savingManager.SaveAsync(Slot("missing/slot3", "SCRIPTED")));
+            Assert.IsType<FileOperationErrorResult>(await savingManager.SaveAsync(Slot("missing/slot1")));
             Assert.NotNull(failed);
+
+            using var canceled = new CancellationTokenSource();
+            canceled.Cancel();
+            await Record.ExceptionAsync(async () => await savingManager.SaveAsync(new RequestSaveArgs { slotName = "slot1", SaveType = "MANUAL", UseDelay = true, token = canceled.Token }));
+
+            Assert.False((await savingManager.SaveAsync(Slot("slot1"))).Failure);
         }
 
         [Fact]
         public async Task SlotListHoldsEverySaveAndFiltersByType()
         {
             var savingManager = Load().Container.Resolve<SavingManager>();
+            // A file that fails to load fails its refresh, and the next refresh runs again.
+            var broken = Path.Combine(Application.persistentDataPath, "saves", "manual", "broken.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(broken));
+            File.WriteAllText(broken, "");
+            await Assert.ThrowsAnyAsync<Exception>(async () => await savingManager.GetAllCacheOrRefreshSaveFileSlotsOverFramesAsync());
+            File.Delete(broken);
 
             await savingManager.SaveAsync(Slot("quick1", "QUICK"));
-            Assert.Equal(new[] { "quick1.json" }, (await savingManager.GetAllCacheOrRefreshSaveFileSlotsOverFramesAsync()).Select(e => e.Title));
+            Assert.Equal(new[] { "quick1.json" }, (await Within(savingManager.GetAllCacheOrRefreshSaveFileSlotsOverFramesAsync())).Select(e => e.Title));
             await savingManager.SaveAsync(Slot("scripted1", "SCRIPTED"));
 
             var all = await savingManager.GetAllCacheOrRefreshSaveFileSlotsOverFramesAsync();
@@ -92,7 +118,13 @@ namespace Tests
             await savingManager.SaveAsync(Slot("newer", "SCRIPTED"));
 
             // First from the files, the cache being stale after a save, then from the cached slots.
+            // An empty newest file restores nothing and fails.
+            var empty = Path.Combine(Application.persistentDataPath, "saves", "auto", "empty.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(empty));
+            File.WriteAllText(empty, "{}");
             world.Score.Value = 0;
+            Assert.IsType<OperationFailedErrorResult>(await savingManager.LoadAndRestoreLastSave());
+            File.Delete(empty);
             Assert.False((await savingManager.LoadAndRestoreLastSave()).Failure);
             Assert.Equal(2, world.Score.Value);
             Assert.Equal("SCRIPTED", savingManager.GetLastStateRestoredSlot().SaveType);

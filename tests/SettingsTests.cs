@@ -118,10 +118,21 @@ namespace Tests
             Assert.Same(second, Assert.IsType<OKResult<PopupDialogButtonUIData>>(await Within(pressed)).Data);
 
             // With no default, a Close button is added, and pressed when the time runs out.
-            var timed = world.Popup.SetupAndShowAsync("Title", "Description", new[] { first }, null, 1);
+            var finished = 0;
+            var timed = world.Popup.SetupAndShowAsync("Title", "Description", new[] { first }, null, 1, () => finished++);
             Assert.Equal(new[] { "First", "Close" }, ButtonTitles(world));
             Assert.Equal("0", Text(Button(world, 1).transform, "SubText").text);
             Assert.Equal("Close", Assert.IsType<OKResult<PopupDialogButtonUIData>>(await Within(timed)).Data.title);
+            Assert.Equal(1, finished);
+
+            // Shown again within a second of a press, the dialog counts its own time.
+            var early = world.Popup.SetupAndShowAsync("Title", "Description", new[] { first }, first, 10);
+            Button(world, 0).Press();
+            await Within(early);
+            var reopened = Within(world.Popup.SetupAndShowAsync("Title", "Description", new[] { second }, second, 2));
+            await Task.Delay(1500);
+            Assert.False(reopened.IsCompleted);
+            Assert.Same(second, Assert.IsType<OKResult<PopupDialogButtonUIData>>(await reopened).Data);
 
             var abandoned = world.Popup.SetupAndShowAsync("Title", "Description", new[] { second }, second, 0);
             Object.Destroy(world.Popup.gameObject);
@@ -132,10 +143,16 @@ namespace Tests
         public async Task YesCancelDialogEndsOnYesOnCancelAndWhenTheCallerCancels()
         {
             var world = Load();
+            var finished = 0;
+            var earlier = world.Popup.SetupAndShowAsync("Title", "", new[] { new PopupDialogButtonUIData { title = "OK" } }, null, 0, () => finished++);
+            Button(world, 0).Press();
+            await Within(earlier);
 
             var yes = world.Popup.SetupAndShowYesCancelAsync("Quit?", "");
             Button(world, 0).Press();
             Assert.Equal("Yes", Assert.IsType<OKResult<PopupDialogButtonUIData>>(await Within(yes)).Data.title);
+            // The finish callback of the dialog before is not run again.
+            Assert.Equal(1, finished);
             var cancel = world.Popup.SetupAndShowYesCancelAsync("Quit?", "");
             Button(world, 1).Press();
             Assert.Equal("Cancel", Assert.IsType<ErrorResult>(await Within(cancel)).Errors[0].Message);
