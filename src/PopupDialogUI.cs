@@ -99,11 +99,11 @@ namespace Serialization
 
         void SetButtons(IList<PopupDialogButtonUIData> buttonsData, PopupDialogButtonUIData setAsDefault)
         {
-            foreach (var kvp in buttonsData)
+            foreach (var buttonData in buttonsData)
             {
                 PopupDialogButtonUI button = Instantiate(buttonPrefab, buttonPanel.transform, false).GetComponent<PopupDialogButtonUI>();
                 button.Inject(this);
-                button.Set(kvp);
+                button.Set(buttonData);
                 // Appends a close step to the button's press, so the caller's data object is left
                 // as it was and can be shown again.
                 button.OnPressed += () =>
@@ -111,7 +111,7 @@ namespace Serialization
                     finishedDialogActionCallback?.Invoke();
                     Close();
                 };
-                if (setAsDefault == kvp)
+                if (setAsDefault == buttonData)
                     currentButtonDefault = button;
 
             }
@@ -121,14 +121,14 @@ namespace Serialization
             {
                 PopupDialogButtonUI button = Instantiate(buttonPrefab, buttonPanel.transform, false).GetComponent<PopupDialogButtonUI>();
                 button.Inject(this);
-                var kvp = new PopupDialogButtonUIData();
-                kvp.title = "Close";
-                kvp.action += () =>
+                var buttonData = new PopupDialogButtonUIData();
+                buttonData.title = "Close";
+                buttonData.action += () =>
                 {
                     finishedDialogActionCallback?.Invoke();
                     Close();
                 };
-                button.Set(kvp);
+                button.Set(buttonData);
                 currentButtonDefault = button;
             }
         }
