@@ -103,15 +103,15 @@ namespace Serialization
             _settingsManager.OnFramerateChanged -= OnFramerateChanged;
         }
 
-        private void ViewStateChanged(ViewState? arg1, ViewState arg2)
+        private void ViewStateChanged(ViewState? previousState, ViewState currentState)
         {
-            if (arg2 == ViewState.Appearing)
+            if (currentState == ViewState.Appearing)
             {
                 // Reset on appearing so changes from an earlier showing are not saved again.
                 madeChanges = false;
             }
             
-            if (arg2 == ViewState.Disappearing && madeChanges)
+            if (currentState == ViewState.Disappearing && madeChanges)
             {
                 _settingsManager.Save();
             }
