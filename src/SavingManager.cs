@@ -715,16 +715,16 @@ namespace Serialization
             var slots = new List<SaveSlotRuntimeData>();
             // Every SaveType name must have a matching strategy. Otherwise the lookup returns null
             // and the loop throws.
-            foreach (var strategyEnum in Enum.GetNames(typeof(SaveType)))
+            foreach (var strategyName in Enum.GetNames(typeof(SaveType)))
             {
-                var strategy = _savingOptions.GetSavingStrategyByStrategyName(strategyEnum.ToString());
+                var strategy = _savingOptions.GetSavingStrategyByStrategyName(strategyName);
                 foreach (var fileInfo in
                          SerializationManager.EnumerateFiles(strategy.serializationStrategy
                              .GetFullPathToDirectory()))
                 {
                     var state = strategy.serializationStrategy.LoadJObjectFromFile(
                         Path.GetFileNameWithoutExtension(fileInfo.Name));
-                    slots.Add(await CreateSaveSlotData(state, fileInfo, strategyEnum.ToString()));
+                    slots.Add(await CreateSaveSlotData(state, fileInfo, strategyName));
                 }
             }
 
