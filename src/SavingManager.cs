@@ -323,9 +323,8 @@ namespace Serialization
             var title = GetTitleFromJObject(state) ?? fileInfo.Name;
             var dateTimeUtc = fileInfo.LastWriteTimeUtc;
             var previewTextureBase64 = GetPreviewTextureStringFromJObject(state);
-            Texture2D previewTexture = null!;
             await UniTask.DelayFrame(1); //wait for file saving to complete and populate fileinfo
-            previewTexture = DecodeBasedOnVersion(previewTextureBase64, savingSystemVersion);
+            var previewTexture = DecodeBasedOnVersion(previewTextureBase64, savingSystemVersion);
             return new SaveSlotRuntimeData
             {
                 SavingSystemVersion = savingSystemVersion,
@@ -554,8 +553,8 @@ namespace Serialization
             {
                 var operationFailedError = new OperationFailedError("TryRestoreStateVer0 which was last failed");
                 StateRestoreFailed?.Invoke(operationFailedError);
-                return await UniTask.FromResult<Result.Result>(new OperationFailedErrorResult("",
-                    "TryRestoreStateVer0 which was last failed", new[] { operationFailedError }));
+                return new OperationFailedErrorResult("",
+                    "TryRestoreStateVer0 which was last failed", new[] { operationFailedError });
             }
 
             var restoreResult = RestoreGameStateFromToken(convertedSaveSlotRuntime.state);
@@ -631,17 +630,14 @@ namespace Serialization
 
         public Result.Result RestoreGameStateFromToken(JObject state)
         {
-            // A JObject implements IDictionary<string, JToken>, so the key lookup below avoids
-            // JSON path parsing. A null state throws here, outside the try.
-            var dictionarized = (IDictionary<string, JToken>)state;
             try
             {
                 foreach (var savableEntity in Object.FindObjectsOfType<JsonSavableEntity>())
                 {
                     var id = savableEntity.GetUniqueIdentifier();
-                    if (dictionarized.ContainsKey(id))
+                    if (state.ContainsKey(id))
                     {
-                        savableEntity.RestoreFromJToken(dictionarized[id]);
+                        savableEntity.RestoreFromJToken(state[id]);
                     }
                 }
             }
@@ -671,7 +667,6 @@ namespace Serialization
             stateDict["savingSystemVersion"] = SavingSystemVersion.ToString();
             stateDict["version"] = Application.version;
 
-            JObject conv;
             try
             {
                 stateDict["savingSystemVersion"] = SavingSystemVersion.ToString();
@@ -695,7 +690,7 @@ namespace Serialization
 
             // The values are copied into a fresh JObject. Since the source dictionary already
             // holds the version keys, the HasValues check below cannot fail.
-            conv = new JObject();
+            var conv = new JObject();
             foreach (var keyValuePair in stateDict)
             {
                 conv[keyValuePair.Key] = keyValuePair.Value;
