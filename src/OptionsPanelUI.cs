@@ -224,7 +224,6 @@ namespace Serialization
             FullScreenModeDropdown.GetUIObject().ClearOptions();
             FullScreenModeDropdown.GetUIObject().AddOptions(
                 fsModes
-                .ToList()
                 .Select(e => new TMP_Dropdown.OptionData(e))
                 .ToList()
             );
@@ -248,7 +247,6 @@ namespace Serialization
             ResolutionsDropdown.GetUIObject().ClearOptions();
             ResolutionsDropdown.GetUIObject().AddOptions(
                 supportedRes
-                .ToList()
                 .Select(e => new TMP_Dropdown.OptionData(ResolutionToString(e)))
                 .ToList()
             );
@@ -268,7 +266,6 @@ namespace Serialization
             FramerateDropdown.GetUIObject().ClearOptions();
             FramerateDropdown.GetUIObject().AddOptions(
                 fr
-                .ToList()
                 .Select(e => new TMP_Dropdown.OptionData(e.ToString()))
                 .ToList()
             );
@@ -403,7 +400,7 @@ namespace Serialization
         private void OnVSyncChanged()
         {
             // Any VSync above 0, such as 2 from a save, shows as on.
-            VSyncToggle.GetUIObject().SetIsOnWithoutNotify(_settingsManager.VSync > 0 ? true : false);
+            VSyncToggle.GetUIObject().SetIsOnWithoutNotify(_settingsManager.VSync > 0);
         }
        
         private void OnFramerateDropdownChanged()
