@@ -53,7 +53,7 @@ namespace Serialization
         {
             // Links the caller token into a fresh source, so cancelling it also ends the wait
             // below.
-            var lcts = _cts = _cts.RefreshAndLinkWithEx(new[] { token });
+            _cts = _cts.RefreshAndLinkWithEx(new[] { token });
             result = null;
             finishedDialogActionCallback = null;
 
