@@ -45,8 +45,6 @@ namespace Cysharp.Threading.Tasks
                 await Task.Delay(FrameMilliseconds);
         }
 
-        public static UniTask<T> FromResult<T>(T value) => new UniTask<T>(Task.FromResult(value));
-
         internal static void LogFault(Task task) =>
             task?.ContinueWith(t => Debug.LogError(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
     }

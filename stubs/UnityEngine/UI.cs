@@ -10,13 +10,14 @@ using UnityEngine.UI;
 
 namespace UnityEngine.Events
 {
+    /// <summary>
+    /// Its listeners are set in the scene's files, and the module's code adds none.
+    /// </summary>
     public class UnityEvent
     {
-        private Action _calls;
-
-        public void AddListener(Action call) => _calls += call;
-
-        public void Invoke() => _calls?.Invoke();
+        public void Invoke()
+        {
+        }
     }
 
     public class UnityEvent<T0>
